@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -13,7 +14,7 @@ namespace EvsaVel.Nucleo.Autenticacion;
 // El punto de vuelta es un TcpListener de usar y tirar en la dirección de bucle local (http://localhost:PUERTO/).
 internal static class OAuthMicrosoft
 {
-    private const string Autoridad = "https://login.microsoftonline.com/consumers/oauth2/v2.0/";
+    internal static string Autoridad => ServiciosSesion.Direccion("https://login.microsoftonline.com/consumers/oauth2/v2.0/");
 
     // Tiempo máximo para atender una conexión: una que no completa la petición no se queda colgada.
     private static readonly TimeSpan EsperaPorConexion = TimeSpan.FromSeconds(15);
@@ -137,6 +138,24 @@ internal static class OAuthMicrosoft
         private readonly TcpListener? _v6;
 
         public int Puerto { get; }
+
+        /// <summary>Abre el oyente en un puerto libre de 127.0.0.1 y, si el equipo tiene IPv6, en el mismo de [::1].</summary>
+        public OyenteLocal()
+        {
+            _v4 = new TcpListener(IPAddress.Loopback, 0);
+            _v4.Start();
+            Puerto = ((IPEndPoint)_v4.LocalEndpoint).Port;
+            if (!Socket.OSSupportsIPv6) return;
+            try
+            {
+                _v6 = new TcpListener(IPAddress.IPv6Loopback, Puerto);
+                _v6.Start();
+            }
+            catch (SocketException)
+            {
+                _v6 = null;
+            }
+        }
 
         /// <summary>Espera a que el navegador vuelva y devuelve los parámetros de la vuelta (un código o un error).</summary>
         public async Task<Dictionary<string, string>> EsperarVueltaAsync(string estadoEsperado, CancellationToken ct)
