@@ -65,8 +65,23 @@ public sealed class ServidorPrueba : IDisposable
     public void Dispose() => _oyente.Close();
 }
 
-public static class Sha
+public static class Ayuda
 {
-    public static string De(string texto) =>
+    /// <summary>Un fichero del repositorio, buscando hacia arriba desde la carpeta de la prueba.</summary>
+    public static string DelRepositorio(string relativa)
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
+            if (Path.Exists(Path.Combine(d.FullName, relativa))) return Path.Combine(d.FullName, relativa);
+        throw new FileNotFoundException(relativa);
+    }
+
+    /// <summary>Espera a que se cumpla la condición, diez segundos como mucho.</summary>
+    public static async Task HastaQue(Func<bool> condicion)
+    {
+        for (int i = 0; i < 200 && !condicion(); i++) await Task.Delay(50);
+        Assert.True(condicion());
+    }
+
+    public static string Sha(string texto) =>
         Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(texto)));
 }

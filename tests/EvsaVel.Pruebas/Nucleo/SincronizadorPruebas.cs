@@ -10,7 +10,7 @@ public sealed class SincronizadorPruebas : IDisposable
     /// <summary>Guarda el contenido en el almacén por su hash y devuelve su entrada del manifiesto.</summary>
     private string Fichero(string ruta, string contenido, string? politica = null, string? hash = null)
     {
-        string sha = Sha.De(contenido);
+        string sha = Ayuda.Sha(contenido);
         _t.Escribir("almacen/" + sha, contenido);
         string pol = politica is null ? "" : $", \"politica\": \"{politica}\"";
         return $"{{\"ruta\": \"{ruta}\", \"objeto\": \"{sha}\", \"sha256\": \"{hash ?? sha}\", \"tamano\": {contenido.Length}{pol}}}";
