@@ -17,13 +17,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using EvsaVel.Nucleo;
 using EvsaVel.Nucleo.Ajustes;
-using EvsaVel.Nucleo.Auth;
-using EvsaVel.Nucleo.Disco;
-using EvsaVel.Nucleo.Instalador;
 using EvsaVel.Nucleo.Modelo;
 using EvsaVel.Nucleo.Presencia;
 using EvsaVel.Nucleo.Servidor;
-using EvsaVel.Nucleo.Veracidad;
 using Velopack;
 
 namespace EvsaVel.Escritorio
@@ -187,6 +183,18 @@ namespace EvsaVel.Escritorio
             EstMuertes.Text = $"{detalle.Muertes:N0}";
             EstCofres.Text = $"{detalle.Cofres:N0}";
             PanelEstadisticas.IsVisible = true;
+        }
+
+        /// <summary>Un jugador conectado: sus números públicos, en un aviso.</summary>
+        private async void FilaJugadorPulsada(object? sender, PointerPressedEventArgs e)
+        {
+            if ((sender as Control)?.DataContext is not FilaJugador fila) return;
+            var est = await _web.EstadisticasAsync(fila.Nick);
+            await Avisar(fila.Nick, est is null
+                ? $"{fila.Nick} todavía no sale en las estadísticas."
+                : $"{est.Horas:0.#} h jugadas · {est.Km:0.#} km andados\n" +
+                  $"{est.Minados:N0} bloques picados · {est.Diamantes:N0} diamantes · {est.Cofres:N0} cofres\n" +
+                  $"{est.Muertes:N0} muertes · {est.Asesinatos:N0} asesinatos");
         }
 
         private void Estado(string texto) => EtiquetaEstado.Text = texto;

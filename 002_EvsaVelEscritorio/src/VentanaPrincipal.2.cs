@@ -199,7 +199,7 @@ public partial class VentanaPrincipal : Window
     /// A null or empty saved folder falls back to the default under LocalApplicationData.
     /// </summary>
     private string CarpetaJuego => string.IsNullOrEmpty(_ajustes.CarpetaJuego) ? CarpetaJuegoPorDefecto : _ajustes.CarpetaJuego;
-    public static string CarpetaJuegoPorDefecto => System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), 
+    public static string CarpetaJuegoPorDefecto => System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), 
         "EvsaVel", "pack");
 
     // ------------------------------------------------------------------ datos
@@ -215,6 +215,7 @@ public partial class VentanaPrincipal : Window
             PintarShaders(m.Shaders);
             PintarVersion();
             ArrancarDiscord();
+            _ = PintarCuentasAsync();
             Estado(_ajustes.VersionInstalada is null
                 ? $"{m.Ficheros.Count} ficheros por instalar."
                 : "Todo listo para jugar.");
@@ -505,6 +506,7 @@ public partial class VentanaPrincipal : Window
 
         var filas = cuentas.Select(c => new FilaCuenta(c.Premium, c.Nick, c.Color)).ToList();
         ListaCuentas.ItemsSource = filas;
+        CabezasCuentas.ItemsSource = filas;
         BloqueCuentas.IsVisible = true;
         // All heads are fetched in parallel, and each result is written into its own row.
         await Task.WhenAll(filas.Select(async f => f.Cabeza = await Cabezas.ObtenerAsync(f.Premium, 64)));
@@ -512,5 +514,7 @@ public partial class VentanaPrincipal : Window
         // él solo cuando una fila ya enlazada se vuelve a escribir.
         ListaCuentas.ItemsSource = null;
         ListaCuentas.ItemsSource = filas;
+        CabezasCuentas.ItemsSource = null;
+        CabezasCuentas.ItemsSource = filas;
     }
 }

@@ -3,7 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using EvsaVel.Nucleo;
-using EvsaVel.Nucleo.Modelos;
+using EvsaVel.Nucleo.Modelo;
 using System.Text.Json;
 using Velopack;
 

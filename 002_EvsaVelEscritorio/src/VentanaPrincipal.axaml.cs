@@ -63,6 +63,20 @@ public partial class VentanaPrincipal : Window
         CerrarNick(true);
     }
 
+    /// <summary>Una cabeza de las cuentas del servidor: entrar con esa cuenta, como un clic en la lista del aviso.</summary>
+    private void CabezaPulsada(object? sender, PointerPressedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is not FilaCuenta { Nick.Length: > 0 } fila) return;
+        if (_esperaNick is null)
+        {
+            if (_ocupado) return;
+            _ = EntrarNoPremiumAsync();
+        }
+        CampoNick.Text = fila.Nick;
+        EtiquetaNick.IsVisible = false;
+        ConfirmarNick();
+    }
+
     private void CerrarNick(bool aceptado)
     {
         CapaNoPremium.IsVisible = false;
@@ -521,7 +535,7 @@ public partial class VentanaPrincipal : Window
             }
 
             // Discord solo se entera de que juegas.
-            DecirEnDiscordAsync("Jugando en EvsaVel", _sesion is { } ? "Como " + _sesion.Nombre : "mc.servidor.example", mientrasVivas: true);
+            DecirEnDiscordAsync("Jugando en EvsaVel", _sesion is { } ? "Como " + _sesion.Nombre : "mc.servidor.example", reiniciar: true);
 
             // The process callback is only passed when borderless mode applies. Otherwise it is
             // null.
@@ -532,7 +546,7 @@ public partial class VentanaPrincipal : Window
                     : null);
 
 
-            DecirEnDiscordAsync("En el launcher", "Acaba de salir del servidor", mientrasVivas: true);
+            DecirEnDiscordAsync("En el launcher", "Acaba de salir del servidor", reiniciar: true);
 
             // El juego puede reescribir sus shaders por debajo: lo que diga manda
             if (_manifiesto.Shaders is { } bloqueTrasJuego)

@@ -11,7 +11,8 @@ public sealed class AjustesLocales
 {
     /// <summary>Carpeta de datos del launcher, dentro de los datos locales del usuario.</summary>
     public static string CarpetaDatos => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvsaVel", "launcher");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "EvsaVel", "launcher");
 
     private static string Ruta => Path.Combine(CarpetaDatos, "ajustes.json");
 
