@@ -15,6 +15,9 @@ public static class Cabezas
     /// fetch only loses the image.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(6) };
+    /// <summary>El servicio de cabezas: mc-heads, o el que diga <c>EVSAVEL_CABEZAS</c>.</summary>
+    private static string Servicio => Environment.GetEnvironmentVariable("EVSAVEL_CABEZAS") is { Length: > 0 } otro
+        ? otro : "https://mc-heads.net/";
     private static readonly ConcurrentDictionary<string, Bitmap> Cache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, (Bitmap Piel, bool Estrecha)> Pieles = new(StringComparer.OrdinalIgnoreCase);
 
@@ -31,7 +34,7 @@ public static class Cabezas
         if (Pieles.TryGetValue(nick, out var hit)) return hit;
         try
         {
-            var url = $"https://mc-heads.net/skin/{Uri.EscapeDataString(nick)}";
+            var url = $"{Servicio}skin/{Uri.EscapeDataString(nick)}";
             // The whole download is buffered in memory so Decode gets a complete, seekable stream.
             await using var flujo = new MemoryStream(await Http.GetByteArrayAsync(url));
             var piel = WriteableBitmap.Decode(flujo);
@@ -90,7 +93,7 @@ public static class Cabezas
         Bitmap? cabeza = null;
         try
         {
-            var url = $"https://mc-heads.net/{tipo}/{Uri.EscapeDataString(nick)}/{lado}";
+            var url = $"{Servicio}{tipo}/{Uri.EscapeDataString(nick)}/{lado}";
             await using var flujo = await Http.GetStreamAsync(url);
             using var memoria = new MemoryStream();
             await flujo.CopyToAsync(memoria);

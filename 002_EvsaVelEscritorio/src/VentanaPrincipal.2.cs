@@ -26,7 +26,7 @@ public partial class VentanaPrincipal : Window
 {
     private readonly AjustesLocales _ajustes = AjustesLocales.Cargar();
     private bool _cargando = true;
-    private readonly ClienteWeb _web = new(Http, new Uri("https://mc.servidor.example/"));
+    private readonly ClienteWeb _web = new(Http, new Uri(LocalizadorPack.BaseRemota, "/"));
     private double _inclSkin = 6;
     private double _inclObjetivo = 6;
     private int _ratonQuieto = 999;
@@ -241,10 +241,11 @@ public partial class VentanaPrincipal : Window
             SelectorShader.IsEnabled = false;
             return;
         }
-        SelectorShader.ItemsSource = bloque.Packs.Select(p => p.Nombre).ToList();
-        // Saved choices win over the manifest defaults.
+        // Saved choices win over the manifest defaults. They are read before the controls change,
+        // because each change runs AlCambiarShaders, which saves what the controls show.
         bool activados = _ajustes.ShadersActivados ?? bloque.PorDefecto.Activados;
         string pack = _ajustes.ShaderPack ?? bloque.PorDefecto.Pack;
+        SelectorShader.ItemsSource = bloque.Packs.Select(p => p.Nombre).ToList();
         int indice = bloque.Packs.FindIndex(p => p.Fichero == pack);
         // A saved pack that is no longer listed falls back to the first one.
         SelectorShader.SelectedIndex = indice >= 0 ? indice : 0;

@@ -76,10 +76,10 @@ public static class Ayuda
     }
 
     /// <summary>Espera a que se cumpla la condición, diez segundos como mucho.</summary>
-    public static async Task HastaQue(Func<bool> condicion)
+    public static async Task HastaQue(Func<bool> condicion, Func<string?>? comoEsta = null)
     {
         for (int i = 0; i < 200 && !condicion(); i++) await Task.Delay(50);
-        Assert.True(condicion());
+        Assert.True(condicion(), comoEsta?.Invoke());
     }
 
     public static string Sha(string texto) =>

@@ -21,7 +21,10 @@ public sealed class LanzadorMinecraft(string carpeta)
         ? java
         : Path.Combine(carpeta, "runtime", "bin", OperatingSystem.IsWindows() ? "javaw.exe" : "java");
 
-    public Task<ProcessStartInfo> PrepararAsync(string minecraft, string versionLoader, SesionMinecraft sesion, int memoriaMiB)
+    public Task<ProcessStartInfo> PrepararAsync(string minecraft, string versionLoader, SesionMinecraft sesion, int memoriaMiB) =>
+        Task.Run(() => Preparar(minecraft, versionLoader, sesion, memoriaMiB));
+
+    private ProcessStartInfo Preparar(string minecraft, string versionLoader, SesionMinecraft sesion, int memoriaMiB)
     {
         string version = "neoforge-" + versionLoader;
         Progreso?.Invoke($"Preparando Minecraft {minecraft} con NeoForge {versionLoader}…", 0.2);
@@ -43,7 +46,7 @@ public sealed class LanzadorMinecraft(string carpeta)
             juego.ArgumentList.Add(argumento);
 
         Progreso?.Invoke("Minecraft listo para arrancar.", 1);
-        return Task.FromResult(juego);
+        return juego;
     }
 
     /// <summary>
