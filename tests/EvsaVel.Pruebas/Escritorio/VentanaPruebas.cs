@@ -9,7 +9,14 @@ public sealed class VentanaPruebas : IDisposable
 {
     private readonly CarpetaTemporal _t = new();
 
-    public VentanaPruebas() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _t["datos"]);
+    public VentanaPruebas()
+    {
+        // Nada escucha en ese puerto: la ventana abre sin pack ni servidor y sin salir de este equipo.
+        string nadie = $"http://127.0.0.1:{ServidorPrueba.PuertoLibre()}/";
+        Environment.SetEnvironmentVariable("EVSAVEL_ORIGEN", nadie + "pack/");
+        Environment.SetEnvironmentVariable("EVSAVEL_CABEZAS", nadie);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _t["datos"]);
+    }
 
     [AvaloniaFact]
     public void AbreConLosAjustesGuardados()
@@ -29,7 +36,8 @@ public sealed class VentanaPruebas : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        foreach (string variable in new[] { "EVSAVEL_ORIGEN", "EVSAVEL_CABEZAS", "XDG_DATA_HOME" })
+            Environment.SetEnvironmentVariable(variable, null);
         _t.Dispose();
     }
 }
