@@ -41,6 +41,37 @@ public sealed class JuegoPruebas : IDisposable
     }
 
     [Fact]
+    public async Task ArmaLaOrdenConLaVersionDeNeoForgeYLaQueHereda()
+    {
+        _t.Escribir("versions/neoforge-21.1.77/neoforge-21.1.77.json", """
+            {"inheritsFrom": "1.21.1", "mainClass": "cpw.mods.bootstraplauncher.BootstrapLauncher",
+             "libraries": [{"name": "a:comun:2", "downloads": {"artifact": {"path": "a/comun-2.jar"}}}],
+             "arguments": {"game": ["--launchTarget", "forgeclient"]}}
+            """);
+        _t.Escribir("versions/1.21.1/1.21.1.json", """
+            {"mainClass": "net.minecraft.client.main.Main", "assetIndex": {"id": "17"},
+             "libraries": [
+               {"name": "a:comun:1", "downloads": {"artifact": {"path": "a/comun-1.jar"}}},
+               {"name": "b:linux:1", "downloads": {"artifact": {"path": "b/linux.jar"}},
+                "rules": [{"action": "allow", "os": {"name": "linux"}}]},
+               {"name": "c:otros:1", "downloads": {"artifact": {"path": "c/otros.jar"}},
+                "rules": [{"action": "allow"}, {"action": "disallow", "os": {"name": "linux"}}]}],
+             "arguments": {"jvm": ["-cp", "${classpath}"],
+                           "game": ["--username", "${auth_player_name}", "--assetIndex", "${assets_index_name}",
+                                    {"rules": [{"action": "allow", "features": {"is_demo_user": true}}], "value": "--demo"}]}}
+            """);
+
+        var juego = await new LanzadorMinecraft(_t.Ruta).PrepararAsync("1.21.1", "21.1.77", Sesion, 4096);
+
+        var argumentos = juego.ArgumentList;
+        Assert.Equal(new[] { "-Xmx4096M", "-cp" }, argumentos.Take(2));
+        Assert.Equal(new[] { "libraries/a/comun-2.jar", "libraries/b/linux.jar", "versions/1.21.1/1.21.1.jar" }.Select(r => _t[r]),
+            argumentos[2].Split(Path.PathSeparator));
+        Assert.Equal(new[] { "cpw.mods.bootstraplauncher.BootstrapLauncher", "--username", "Ana", "--assetIndex", "17",
+            "--launchTarget", "forgeclient" }, argumentos.Skip(3));
+    }
+
+    [Fact]
     public async Task UnJuegoQueNoArrancaOFallaEsUnError()
     {
         await Assert.ThrowsAsync<InvalidOperationException>(() => Jugar(_t["no-hay-java"]));
