@@ -55,17 +55,17 @@ public sealed class LanzadorMinecraft(string carpeta)
     /// </summary>
     private IEnumerable<string> ArgumentosDeLaVersion(string version, SesionMinecraft sesion, int memoriaMiB)
     {
-        var ids = new List<string>();
+        string raiz = version;
         var cadena = new List<JsonNode>();
         for (string? id = version; id is not null; id = (string?)cadena[^1]["inheritsFrom"])
         {
-            ids.Add(id);
+            raiz = id;
             cadena.Add(JsonNode.Parse(File.ReadAllText(FicheroVersion(id)))!);
         }
         JsonNode? DeLaHija(string clave) => cadena.Select(v => v[clave]).FirstOrDefault(n => n is not null);
 
+        string jar = (string?)DeLaHija("jar") ?? raiz;
         var vistas = new HashSet<string>();
-        string jar = (string?)DeLaHija("jar") ?? ids[^1];
         var rutaClases = cadena.SelectMany(v => v["libraries"]?.AsArray() ?? [])
             .Where(b => Admitida(b!["rules"]) && vistas.Add(SinVersion((string)b!["name"]!)))
             .Select(b => (string?)b!["downloads"]?["artifact"]?["path"])
