@@ -44,8 +44,9 @@ public sealed class OrigenHttp : IOrigenPack
         // and the response behind it.
         var respuesta = await http.GetAsync(new Uri(baseUri, objeto), HttpCompletionOption.ResponseHeadersRead, ct);
         // Any non-success status throws, so this never returns null despite the nullable
-        // signature.
-        respuesta.EnsureSuccessStatusCode();
+        // signature. The response is released first, since no caller will own it.
+        try { respuesta.EnsureSuccessStatusCode(); }
+        catch (HttpRequestException) { respuesta.Dispose(); throw; }
         return await respuesta.Content.ReadAsStreamAsync(ct);
     }
 }

@@ -61,7 +61,8 @@ public sealed class Sincronizador
     }
 
     // Caché de huellas por fichero: si su tamaño y hora de escritura no han cambiado desde
-    // la última vez que lo comprobamos, damos por válido el fichero sin volver a leerlo.
+    // la última vez que lo comprobamos, y el pack pide la misma huella, damos por válido el
+    // fichero sin volver a leerlo.
     // Si alguien lo toca a mano, cambia su hora de escritura y se recalcula.
     private string CacheRuta => Path.Combine(_carpetaJuego, ".evsavel", "comprobados.json");
 
@@ -198,7 +199,7 @@ public sealed class Sincronizador
                 {
                     var rastro = new FileInfo(destino);
                     if (rastro.Exists)
-                        cacheAhora[fichero.Ruta] = new Apunte(rastro.Length, rastro.LastWriteTimeUtc.Ticks);
+                        cacheAhora[fichero.Ruta] = new Apunte(rastro.Length, rastro.LastWriteTimeUtc.Ticks, fichero.Sha256);
                 }
                 catch (IOException) { }
             }
@@ -321,9 +322,9 @@ public sealed class Sincronizador
     /// Valida la afirmacion de "nada ha cambiado en disco" para ESE fichero.
     /// </summary>
     /// <remarks>
-    /// Requiere tres cosas a la vez: que haya un apunte de una ejecucion anterior, que el
-    /// tamano medido ahora sea el apuntado y el del pack, y que la hora de escritura sea
-    /// la apuntada.
+    /// Requiere cuatro cosas a la vez: que haya un apunte de una ejecucion anterior, que el
+    /// tamano medido ahora sea el apuntado y el del pack, que la hora de escritura sea
+    /// la apuntada y que la huella apuntada sea la del pack.
     /// </remarks>
     private static bool SigueIntacto(string destino, FicheroPack fichero,
         Dictionary<string, Apunte> cache)
@@ -333,11 +334,12 @@ public sealed class Sincronizador
         try
         {
             var info = new FileInfo(destino);
-            // The size is also checked against the pack, so a changed pack entry of a different
-            // size forces a rehash even when the cache matches.
+            // The size and hash are also checked against the pack, so a changed pack entry forces
+            // a rehash even when the cache matches.
             return info.Exists
                 && info.Length == apunte.Tamano && info.Length == fichero.Tamano
-                && info.LastWriteTimeUtc.Ticks == apunte.TicksUtc;
+                && info.LastWriteTimeUtc.Ticks == apunte.TicksUtc
+                && Huella.Coincide(fichero.Sha256, apunte.Sha256 ?? "");
         }
         catch (IOException) { return false; }
     }
@@ -404,5 +406,5 @@ public sealed class Sincronizador
         return new Regex("^" + rx + "$", RegexOptions.IgnoreCase);
     }
 
-    private sealed record Apunte(long Tamano, long TicksUtc);
+    private sealed record Apunte(long Tamano, long TicksUtc, string? Sha256);
 }

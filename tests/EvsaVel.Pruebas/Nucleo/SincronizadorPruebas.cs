@@ -64,6 +64,9 @@ public sealed class SincronizadorPruebas : IDisposable
         Assert.Equal(1, await Sincronizar("", ficheros));
         Assert.Equal("mod a", Leer("mods/a.jar"));
         Assert.Equal("a mi gusto", Leer("config/s.toml"));
+
+        Assert.Equal(1, await Sincronizar("", Fichero("mods/a.jar", "mod b"), ficheros[1]));
+        Assert.Equal("mod b", Leer("mods/a.jar"));
     }
 
     [Fact]
