@@ -69,8 +69,8 @@ public static class Cabezas
             if (fb.Format != Avalonia.Platform.PixelFormat.Bgra8888 && fb.Format != Avalonia.Platform.PixelFormat.Rgba8888)
                 return false;
 
-            (int X, int Y)[] campo = { (53, 21), (55, 21), (53, 27), (55, 27), (54, 30) };
-            // Example: (53, 21) reads byte 21 * RowBytes + 215, the alpha of that pixel.
+            (int X, int Y)[] campo = { (54, 21), (55, 21), (54, 27), (55, 27), (54, 30) };
+            // Example: (54, 21) reads byte 21 * RowBytes + 219, the alpha of that pixel.
             foreach (var (x, y) in campo)
                 if (System.Runtime.InteropServices.Marshal.ReadByte(fb.Address, y * fb.RowBytes + x * 4 + 3) != 0)
                     return false;
@@ -86,8 +86,8 @@ public static class Cabezas
     private static async Task<Bitmap?> TraerAsync(string tipo, string nick, int lado)
     {
         if (string.IsNullOrWhiteSpace(nick)) return null;
-        // The type is part of the key so a nick's head and body are cached apart.
-        var clave = $"{tipo}:{nick}";
+        // The type and size are part of the key so a nick's head and body, at each size, are cached apart.
+        var clave = $"{tipo}:{nick}:{lado}";
         if (Cache.TryGetValue(clave, out var hit)) return hit;
 
         Bitmap? cabeza = null;

@@ -13,7 +13,8 @@ public static class LocalizadorPack
     private const string UrlPorDefecto = "https://mc.servidor.example/pack/";
 
     /// <summary>Base remota del pack.</summary>
-    public static Uri BaseRemota => new(Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN") ?? UrlPorDefecto);
+    public static Uri BaseRemota => new(Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN") is { } otro &&
+                                        !string.IsNullOrWhiteSpace(otro) ? otro : UrlPorDefecto);
 
     public static IOrigenPack Resolver()
     {
@@ -24,7 +25,7 @@ public static class LocalizadorPack
             return new OrigenLocal(Path.Combine(raiz, "Manifiestos"),
                                    Path.Combine(raiz, "Distribucion-LauncherEvsaVel", "Almacen"));
 
-        return new OrigenHttp(Http, new Uri(Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN") ?? UrlPorDefecto));
+        return new OrigenHttp(Http, BaseRemota);
     }
 
     private static string? BuscarRepositorio()

@@ -211,6 +211,11 @@ public partial class VentanaPrincipal : Window
             Estado("Buscando el pack…");
             Manifiesto m = await LocalizadorPack.Resolver().ManifiestoAsync(_ajustes.Perfil);
             _manifiesto = m;
+            // PintarShaders sets the switch and the selector, and that fires AlCambiarShaders. With
+            // the flag on, those handlers return early, so the new manifest's defaults are not saved
+            // over the player's choice. It is set only once the manifest has arrived, so what the
+            // player changes during the download is still saved. The finally clears it again.
+            _cargando = true;        // que al cargar no vuelva a guardar
             EtiquetaServidor.Text = $"{m.Servidor} · Minecraft {m.Minecraft} · {m.Loader.Tipo} {m.Loader.Version}";
             PintarShaders(m.Shaders);
             PintarVersion();
@@ -457,11 +462,6 @@ public partial class VentanaPrincipal : Window
             ? "El servidor comprueba tu cuenta antes de dártelo. Si no eres Tomás, el manifiesto de Admin no se descarga."
             : "El perfil Admin añade WorldEdit. El servidor comprueba quién eres: tener el mod no da permisos.";
         PintarPerfil(admin);
-        // PintarShaders sets the switch and the selector, and that fires AlCambiarShaders. With
-        // the flag on, those handlers return early, so the new manifest's defaults are not saved
-        // over the player's choice. The finally in CargarManifiestoAsync clears the flag again,
-        // even when loading fails.
-        _cargando = true;        // que al cargar no vuelva a guardar
         _ = CargarManifiestoAsync();
     }
 

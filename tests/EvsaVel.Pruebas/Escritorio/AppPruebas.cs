@@ -14,6 +14,8 @@ public static class AppPruebas
     {
         // Como en Program.Main: Velopack arranca antes que cualquier ventana.
         VelopackApp.Build().Run();
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Con Skia, como en el escritorio, las pieles se decodifican de verdad y sus píxeles se leen.
+        return AppBuilder.Configure<App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }

@@ -5,6 +5,7 @@ using EvsaVel.Escritorio;
 using EvsaVel.Nucleo.Ajustes;
 using EvsaVel.Sustitutos;
 using Microsoft.AspNetCore.Builder;
+using SkiaSharp;
 
 namespace EvsaVel.Pruebas.Escritorio;
 
@@ -112,6 +113,21 @@ public sealed class VentanaConServidorPruebas : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task UnaPielDeBrazoEstrechoSePintaEstrecha()
+    {
+        using (var piel = SKBitmap.Decode(_t["web/skin.png"]))
+        {
+            // El brazo estrecho mide tres píxeles: deja vacías las columnas 50-55 arriba y 54-55 en los lados.
+            for (int y = 16; y < 32; y++)
+                for (int x = y < 20 ? 50 : 54; x < 56; x++) piel.SetPixel(x, y, SKColors.Transparent);
+            File.WriteAllBytes(_t["web/skin.png"], piel.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Abrir();
+        await EntrarSinCuenta("Alex_Estrecha");
+        await Ayuda.HastaQue(() => C<SkinTresD>("SkinCuerpo").Estrecho);
+    }
+
+    [AvaloniaFact]
     public async Task JugarDePrincipioAFin()
     {
         Abrir();
@@ -165,7 +181,10 @@ public sealed class VentanaConServidorPruebas : IDisposable
         Assert.False(AjustesLocales.Cargar().ShadersActivados);
 
         C<ComboBox>("SelectorPerfil").SelectedIndex = 1;
+        // Lo que se toca mientras baja el manifiesto del perfil nuevo también se guarda.
+        C<ToggleSwitch>("InterruptorCerrar").IsChecked = true;
         await Texto("EtiquetaEstado", "7 ficheros por instalar.");
+        Assert.True(AjustesLocales.Cargar().CerrarAlJugar);
         Assert.Equal("admin", AjustesLocales.Cargar().Perfil);
         Assert.Equal("Admin", C<TextBlock>("TextoPerfil").Text);
     }
