@@ -19,7 +19,7 @@ dotnet run --no-build --project "$raiz/stubs/Discord" &
 sleep 3
 
 if [ -n "${DISPLAY:-}" ]; then
-  dotnet run --no-build --project "$raiz/002_EvsaVelEscritorio"
+  dotnet run --no-build --project "$raiz/EvsaVel.Escritorio"
 else
-  xvfb-run -a -s "-screen 0 1280x900x24" dotnet run --no-build --project "$raiz/002_EvsaVelEscritorio"
+  xvfb-run -a -s "-screen 0 1280x900x24" dotnet run --no-build --project "$raiz/EvsaVel.Escritorio"
 fi
