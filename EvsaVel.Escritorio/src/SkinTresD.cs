@@ -129,34 +129,34 @@ public sealed class SkinTresD : Control
         var centro = new Point(ancho / 2, alto / 2);
         // A half-height (64×32) texture has no rows from 32 down, so only the overlay head, the
         // first overlay box, is drawn.
-        bool estrechoTextura = textura.PixelSize.Height <= textura.PixelSize.Width / 2;
+        bool texturaAntigua = textura.PixelSize.Height <= textura.PixelSize.Width / 2;
 
-        var caja = Estrecho ? CuerpoEstrecho : CuerpoAncho;
+        var cuerpo = Estrecho ? CuerpoEstrecho : CuerpoAncho;
         var encima = Estrecho ? EncimaEstrecho : EncimaAncho;
         double paso = Paso;
         double cosG = Math.Cos(Giro * Math.PI / 180), senG = Math.Sin(Giro * Math.PI / 180);
         double cosI = Math.Cos(Inclinacion * Math.PI / 180), senI = Math.Sin(Inclinacion * Math.PI / 180);
 
         _cuantas = 0;
-        foreach (var pieza in caja)
-            Acumular(pieza, 0, paso, escala, centro, cosG, senG, cosI, senI, estrechoTextura);
-        foreach (var e in encima[..(estrechoTextura ? 1 : encima.Length)])
-            Acumular(e, 0.25, paso, escala, centro, cosG, senG, cosI, senI, estrechoTextura);
+        foreach (var pieza in cuerpo)
+            Acumular(pieza, 0, paso, escala, centro, cosG, senG, cosI, senI, texturaAntigua);
+        foreach (var e in encima[..(texturaAntigua ? 1 : encima.Length)])
+            Acumular(e, 0.25, paso, escala, centro, cosG, senG, cosI, senI, texturaAntigua);
         // Painter's order: larger Z faces the camera, so ascending mean depth draws far faces
         // first and near ones over them.
         Array.Sort(_caras, 0, _cuantas, PorProfundidad);
 
         // Nearest-neighbour sampling keeps the skin pixels sharp when scaled up.
-        using var tomo = ctx.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = BitmapInterpolationMode.None, EdgeMode = EdgeMode.Antialias });
-        for (int ii = 0; ii < _cuantas; ii++)
+        using var opciones = ctx.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = BitmapInterpolationMode.None, EdgeMode = EdgeMode.Antialias });
+        for (int i = 0; i < _cuantas; i++)
         {
-            ref var q = ref _caras[ii];
-            using var m = ctx.PushTransform(q.M);
+            ref var cara = ref _caras[i];
+            using var m = ctx.PushTransform(cara.M);
             // Source and destination are the same texture rectangle; the pushed transform carries
             // it onto the projected face.
-            ctx.DrawImage(textura, q.Origen, q.Origen);
-            if (q.Sombra is { } s)
-                ctx.FillRectangle(s, q.Origen);
+            ctx.DrawImage(textura, cara.Origen, cara.Origen);
+            if (cara.Sombra is { } s)
+                ctx.FillRectangle(s, cara.Origen);
         }
     }
 

@@ -116,20 +116,20 @@ public partial class VentanaPrincipal : Window
             lista.Add($"{diamantes:N0} diamantes encontrados.");
             lista.Add($"{muertes:N0} muertes en total. Todas evitables, dicen.");
 
-            var br = top.MaxBy(j => j.Minados);
-            if (br != null) lista.Add($"{br.Nick} es quien más pica: {br.Minados:N0} bloques.");
+            var masPica = top.MaxBy(j => j.Minados);
+            if (masPica != null) lista.Add($"{masPica.Nick} es quien más pica: {masPica.Minados:N0} bloques.");
 
-            var km2 = top.MaxBy(j => j.Km);
-            if (km2 != null) lista.Add($"{km2.Nick} es el que más anda: {km2.Km:N0} km.");
+            var masAnda = top.MaxBy(j => j.Km);
+            if (masAnda != null) lista.Add($"{masAnda.Nick} es el que más anda: {masAnda.Km:N0} km.");
 
             // Only players with at least 5 hours count, so a newcomer with no deaths after a few
             // minutes can't take this line. Nobody qualifying means no line.
-            var ngMuerte = top.Where(j => j.Horas >= 5).MinBy(j => j.Muertes);
-            if (ngMuerte != null) lista.Add($"{ngMuerte.Nick} solo ha muerto {ngMuerte.Muertes} veces en {ngMuerte.Horas:0.#} h.");
+            var menosMuere = top.Where(j => j.Horas >= 5).MinBy(j => j.Muertes);
+            if (menosMuere != null) lista.Add($"{menosMuere.Nick} solo ha muerto {menosMuere.Muertes} veces en {menosMuere.Horas:0.#} h.");
 
-            var diam = top.MaxBy(j => j.Diamantes);
+            var masDiamantes = top.MaxBy(j => j.Diamantes);
             // Not shown when the leader has no diamonds.
-            if (diam != null && diam.Diamantes > 0) lista.Add($"{diam.Nick} acumula {diam.Diamantes:N0} diamantes.");
+            if (masDiamantes != null && masDiamantes.Diamantes > 0) lista.Add($"{masDiamantes.Nick} acumula {masDiamantes.Diamantes:N0} diamantes.");
         }
 
         if (estado.EnLinea)
@@ -143,7 +143,7 @@ public partial class VentanaPrincipal : Window
         _datos = lista;
 
         // Restart the rotation when the new list is shorter than the position reached.
-        if (_dato >= _datos.Count) _dato = 0;
+        if (_indiceDato >= _datos.Count) _indiceDato = 0;
 
         // Si la flecha aún no tiene texto, se pone el primero ya
         if (string.IsNullOrEmpty(DatoCurioso.Text)) SiguienteDato();
@@ -160,8 +160,8 @@ public partial class VentanaPrincipal : Window
 
             DatoCurioso.Opacity = 0;
             await Task.Delay(350);
-            DatoCurioso.Text = lista[_dato % lista.Count];
-            _dato++;
+            DatoCurioso.Text = lista[_indiceDato % lista.Count];
+            _indiceDato++;
             DatoCurioso.Opacity = 1;
         }
         catch (Exception)
@@ -239,7 +239,7 @@ public partial class VentanaPrincipal : Window
 
     /// <summary>
     /// Abre la sesión sola si ya se entró alguna vez. Solo se intenta cuando hay de verdad
-    /// una cuenta guardada (<see cref="MicrosoftLogin.PuedeReanudar"/>).
+    /// una cuenta guardada (<see cref="ProveedorMicrosoft.PuedeReanudar"/>).
     /// </summary>
     private async Task ReanudarSesionAsync()
     {
@@ -542,7 +542,7 @@ public partial class VentanaPrincipal : Window
             await LanzadorMinecraft.EsperarAsync(
                 juego,
                 _ajustes.VentanaSinBordes && OperatingSystem.IsWindows()
-                    ? (q => _ = VentanaSinBordes.AplicarAsync(q, carpeta))
+                    ? (proceso => _ = VentanaSinBordes.AplicarAsync(proceso, carpeta))
                     : null);
 
 
@@ -560,7 +560,7 @@ public partial class VentanaPrincipal : Window
             if (_ajustes.CerrarAlJugar)
             {
                 // After Shutdown, the finally block still runs before returning.
-                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime v) v.Shutdown();
+                if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime vida) vida.Shutdown();
                 return;
             }
 

@@ -38,7 +38,7 @@ public partial class VentanaPrincipal : Window
     private double _fasePaso;
     private double _faseSuelta;
 
-    private int _dato;
+    private int _indiceDato;
     private EstadoServidor? _ultimoEstado;
     private string? _versionNueva;
     private TaskCompletionSource<bool>? _esperaNick;

@@ -211,13 +211,13 @@ public sealed class Sincronizador
             Directory.CreateDirectory(EnCarpetaJuego(carpeta));
 
         // Guarda de la regla 3: antes de borrar nada miramos cuanto se va.
-        int sehacanIr = conocidosAntes.Count(r => !conocidosAhora.Contains(r));
+        int seIrian = conocidosAntes.Count(r => !conocidosAhora.Contains(r));
         // Integer division: with 5 known files, 5/2 = 2, so losing 3 throws. With 1 known file,
         // losing it (1 > 0) throws as well. A first run, with no known files, never trips the
         // guard.
-        if (conocidosAntes.Count > 0 && sehacanIr > conocidosAntes.Count / 2)
+        if (conocidosAntes.Count > 0 && seIrian > conocidosAntes.Count / 2)
             throw new InvalidDataException(
-                $"Este manifiesto quitaria {sehacanIr} de los {conocidosAntes.Count} ficheros " +
+                $"Este manifiesto quitaria {seIrian} de los {conocidosAntes.Count} ficheros " +
                 "instalados. Eso no es una actualizacion normal: no se borra nada.");
 
         // The guard must run before the sweep, and the sweep before saving. If the guard throws,
