@@ -38,7 +38,7 @@ public static class Cabezas
             // The whole download is buffered in memory so Decode gets a complete, seekable stream.
             await using var flujo = new MemoryStream(await Http.GetByteArrayAsync(url));
             var piel = WriteableBitmap.Decode(flujo);
-            var par = ((Bitmap)piel, EsEstrecha(piel));
+            var par = (piel, EsEstrecha(piel));
             // Two concurrent calls for the same nick may both download; the last write wins and
             // both results are equivalent.
             Pieles[nick] = par;
@@ -58,7 +58,7 @@ public static class Cabezas
     {
         try
         {
-            var tam = ((Bitmap)piel).PixelSize;
+            var tam = piel.PixelSize;
             // The checked points reach y 30, so images under 64x64 are reported as the wide model.
             if (tam.Width < 64 || tam.Height < 64)
                 return false;

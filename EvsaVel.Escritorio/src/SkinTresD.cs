@@ -29,7 +29,7 @@ public sealed class SkinTresD : Control
     /// Corner index scheme: 0–3 are the top (+y) and 4–7 the bottom; 1, 2, 5, 6 lie at +x; 0, 1, 4,
     /// 5 lie at +z.
     /// </summary>
-    private readonly ValueTuple<double, double, double>[] _vertices = new ValueTuple<double, double, double>[8];
+    private readonly (double, double, double)[] _vertices = new (double, double, double)[8];
     private readonly Point[] _esquinas = new Point[4];
 
     // Cubito del modelo: tamaño, centro, posición en la rejilla de la piel y el pivote y signo del balanceo de la caminata.
@@ -50,7 +50,7 @@ public sealed class SkinTresD : Control
     private static readonly IComparer<Cara> PorProfundidad = Comparer<Cara>.Create((a, b) => a.Z.CompareTo(b.Z));
 
     // Las seis caras de cada caja: índices de sus esquinas, eje y signo de su normal.
-    private static readonly ValueTuple<int[], int, int>[] Caras =
+    private static readonly (int[], int, int)[] Caras =
     [
         ([0, 1, 5, 4], 2, +1),
         ([2, 3, 7, 6], 2, -1),
@@ -171,9 +171,9 @@ public sealed class SkinTresD : Control
         double senB = pivoteo ? Math.Sin(balanceo * Math.PI / 180) : 0, cosB = pivoteo ? Math.Cos(balanceo * Math.PI / 180) : 1;
         for (int i = 0; i < 8; i++)
         {
-            double x = (((i == 1 || i == 2 || i == 5 || i == 6) ? 1 : -1)) * mx;
-            double y = ((i < 4) ? 1 : -1) * my;
-            double z = (((i == 0 || i == 1 || i == 4 || i == 5) ? 1 : -1)) * mz;
+            double x = (i == 1 || i == 2 || i == 5 || i == 6 ? 1 : -1) * mx;
+            double y = (i < 4 ? 1 : -1) * my;
+            double z = (i == 0 || i == 1 || i == 4 || i == 5 ? 1 : -1) * mz;
             if (pivoteo)
             {
                 // Rotates about the x axis through height PivoteY, e.g. an arm centred at 18 with
@@ -214,7 +214,7 @@ public sealed class SkinTresD : Control
         }
     }
 
-    private static ValueTuple<double, double, double> Girado(double x, double y, double z, double cosG, double senG, double cosI, double senI)
+    private static (double, double, double) Girado(double x, double y, double z, double cosG, double senG, double cosI, double senI)
     {
         // Turn around the vertical axis first, then tilt around x.
         double x1 = x * cosG + z * senG, z1 = -x * senG + z * cosG, y1 = y * cosI - z1 * senI, z2 = y * senI + z1 * cosI;
@@ -225,23 +225,23 @@ public sealed class SkinTresD : Control
     /// Standard box unwrap from (U, V): e.g. head at 0,0 with w = h = d = 8 has its top at (8, 0)
     /// and its front at (8, 8, 8×8).
     /// </summary>
-    private static Avalonia.Rect TrozoDeTextura(Caja c, int eje, int signo, bool esAntigua)
+    private static Rect TrozoDeTextura(Caja c, int eje, int signo, bool esAntigua)
     {
         double w = c.Ancho, h = c.Alto, d = c.Fondo, u = c.U, v = c.V;
         var r = (eje, signo) switch
         {
-            (1, -1) => new Avalonia.Rect(u + d + w, v, w, d),
-            (1, 1) => new Avalonia.Rect(u + d, v, w, d),
-            (0, -1) => new Avalonia.Rect(u, v + d, d, h),
-            (2, 1) => new Avalonia.Rect(u + d, v + d, w, h),
-            (0, 1) => new Avalonia.Rect(u + d + w, v + d, d, h),
-            _ => new Avalonia.Rect(u + d + w + d, v + d, w, h)
+            (1, -1) => new Rect(u + d + w, v, w, d),
+            (1, 1) => new Rect(u + d, v, w, d),
+            (0, -1) => new Rect(u, v + d, d, h),
+            (2, 1) => new Rect(u + d, v + d, w, h),
+            (0, 1) => new Rect(u + d + w, v + d, d, h),
+            _ => new Rect(u + d + w + d, v + d, w, h)
         };
         // An empty rectangle tells the caller to skip the face.
         return esAntigua && v >= 32 ? default : r;
     }
 
-    private static Matrix DeRectanguloAParalelogramo(Avalonia.Rect origen, Point a, Point b, Point d)
+    private static Matrix DeRectanguloAParalelogramo(Rect origen, Point a, Point b, Point d)
     {
         // Affine map sending the rectangle's top-left to a, its width onto b − a and its height
         // onto d − a; Width and Height must be non-zero.
@@ -250,5 +250,5 @@ public sealed class SkinTresD : Control
         return new Matrix(dirX.X, dirX.Y, dirY.X, dirY.Y, a.X - origen.X * dirX.X - origen.Y * dirY.X, a.Y - origen.X * dirX.Y - origen.Y * dirY.Y);
     }
 
-    private readonly record struct Cara(double Z, Matrix M, Avalonia.Rect Origen, IImmutableSolidColorBrush? Sombra);
+    private readonly record struct Cara(double Z, Matrix M, Rect Origen, IImmutableSolidColorBrush? Sombra);
 }

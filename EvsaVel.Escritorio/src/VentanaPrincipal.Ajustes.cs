@@ -84,8 +84,8 @@ public partial class VentanaPrincipal : Window
         }, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
         CampoNick.KeyDown += (_, e) =>
         {
-            if (e.Key == Avalonia.Input.Key.Enter) ConfirmarNick();
-            if (e.Key == Avalonia.Input.Key.Escape) CerrarNick(false);
+            if (e.Key == Key.Enter) ConfirmarNick();
+            if (e.Key == Key.Escape) CerrarNick(false);
         };
         BotonEntrar.Click += async (_, _) => await EntrarConMicrosoftAsync();
         BotonJugar.Click += async (_, _) => await JugarAsync();
@@ -199,7 +199,7 @@ public partial class VentanaPrincipal : Window
     /// A null or empty saved folder falls back to the default under LocalApplicationData.
     /// </summary>
     private string CarpetaJuego => string.IsNullOrEmpty(_ajustes.CarpetaJuego) ? CarpetaJuegoPorDefecto : _ajustes.CarpetaJuego;
-    public static string CarpetaJuegoPorDefecto => System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), 
+    public static string CarpetaJuegoPorDefecto => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "EvsaVel", "pack");
 
     // ------------------------------------------------------------------ datos
@@ -469,8 +469,7 @@ public partial class VentanaPrincipal : Window
     private void PintarPerfil(bool admin)
     {
         TextoPerfil.Text = admin ? "Admin" : "Usuario";
-        string color = admin ? "#E8B84B" : "#6C7686";
-        PuntoPerfil.Fill = Pincel(color);
+        PuntoPerfil.Fill = Pincel(admin ? "#E8B84B" : "#6C7686");
         TextoPerfil.Foreground = Pincel(admin ? "#E8B84B" : "#8895A6");
         BordePerfil.BorderBrush = Pincel(admin ? "#3DE8B84B" : "#3DFFFFFF");
         
@@ -491,8 +490,7 @@ public partial class VentanaPrincipal : Window
     private async Task<bool> EntrarNoPremiumAsync()
     {
         if (!await PedirNickAsync()) return false;
-        SesionMinecraft s = await new ProveedorNoPremium(_ajustes.NickNoPremium).IniciarSesionAsync();
-        _sesion = s;
+        _sesion = await new ProveedorNoPremium(_ajustes.NickNoPremium).IniciarSesionAsync();
         PintarSesion(_sesion, "No premium · sin cuenta original");
         RefrescarBotones();
         await ActualizarEstadisticasAsync();

@@ -412,7 +412,7 @@ namespace EvsaVel.Escritorio
                     Foreground = Brush.Parse(p.Existe ? "#E8B84B" : "#5A6675"),
                     FontSize = 14,
                     VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Avalonia.Thickness(14, 0, 0, 0),
+                    Margin = new Thickness(14, 0, 0, 0),
                 };
                 Grid.SetColumn(peso, 1);
                 fila.Children.Add(peso);
@@ -491,7 +491,7 @@ namespace EvsaVel.Escritorio
             await Task.Delay(1200);
 
             // Exit code 0 only after the program's uninstaller has been launched.
-            if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime vida)
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime vida)
                 vida.Shutdown(0);
         }
 
@@ -535,7 +535,7 @@ namespace EvsaVel.Escritorio
                 CanResize = false,
                 Content = new StackPanel
                 {
-                    Margin = new Avalonia.Thickness(22),
+                    Margin = new Thickness(22),
                     Spacing = 16,
                     Children =
                     {

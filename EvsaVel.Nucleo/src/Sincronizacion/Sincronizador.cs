@@ -229,10 +229,7 @@ public sealed class Sincronizador
         // what is on disk now.
         GuardarCache(cacheAhora);
 
-        var opcionesParaFusionar = manifiesto.Opciones is { Count: > 0 }
-            ? manifiesto.Opciones
-            : manifiesto.OpcionesIniciales;
-        if (opcionesParaFusionar is { Count: > 0 })
+        if (manifiesto.Opciones is { Count: > 0 } || manifiesto.OpcionesIniciales is { Count: > 0 })
             FusionarOpciones(manifiesto.Opciones, manifiesto.OpcionesIniciales);
 
         avance?.Report(new Avance(
