@@ -1,11 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
-using EvsaVel.Nucleo;
-using EvsaVel.Nucleo.Modelo;
-using System.Text.Json;
-using Velopack;
 
 namespace EvsaVel.Escritorio;
 
