@@ -12,16 +12,18 @@ public static class LocalizadorPack
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private const string UrlPorDefecto = "https://mc.servidor.example/pack/";
 
+    /// <summary><c>EVSAVEL_ORIGEN</c>; null si no está puesta o está en blanco.</summary>
+    private static string? OrigenPuesto => Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN") is { } otro &&
+                                           !string.IsNullOrWhiteSpace(otro) ? otro : null;
+
     /// <summary>Base remota del pack.</summary>
-    public static Uri BaseRemota => new(Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN") is { } otro &&
-                                        !string.IsNullOrWhiteSpace(otro) ? otro : UrlPorDefecto);
+    public static Uri BaseRemota => new(OrigenPuesto ?? UrlPorDefecto);
 
     public static IOrigenPack Resolver()
     {
         // The local checkout is used only when EVSAVEL_ORIGEN is unset or blank; setting it
         // always forces the remote origin.
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("EVSAVEL_ORIGEN")) &&
-            BuscarRepositorio() is { } raiz)
+        if (OrigenPuesto is null && BuscarRepositorio() is { } raiz)
             return new OrigenLocal(Path.Combine(raiz, "Manifiestos"),
                                    Path.Combine(raiz, "Distribucion-LauncherEvsaVel", "Almacen"));
 
